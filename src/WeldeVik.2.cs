@@ -1294,7 +1294,7 @@ namespace WELDEVIK
 
         public bool RestoreFilesForRecoveryFromDirectory(int DeviceIndex, string location)
         {
-            return false;
+            return RestoreFilesOnDeviceHID(DeviceIndex, location, location) == 0;
         }
 
         public void RestoreFilesForRecovery(int DeviceIndex, Dictionary<string, byte[]> files)
@@ -1904,7 +1904,7 @@ namespace WELDEVIK
             foreach (string Line in Lines)
             {
                 string[] Fields = Line.Split(';');
-                if (!Fields[0].Substring(0, 6).Equals("Report"))
+                if (!Fields[0].StartsWith("Report"))
                 {
                     s_REPORT Report = new s_REPORT();
                     Report.FileName = Fields[0];
@@ -2416,6 +2416,7 @@ namespace WELDEVIK
             Cmd[Len++] = (byte)OldLength;
             Array.Copy(new UTF8Encoding().GetBytes(OldName), 0, Cmd, Len, OldLength);
             Len += OldLength;
+            Cmd[Len++] = (byte)NewLength;
             Array.Copy(new UTF8Encoding().GetBytes(NewName), 0, Cmd, Len, NewLength);
             Len += NewLength;
             Cmd[Len++] = CommandCks(Cmd, Len);
