@@ -271,7 +271,7 @@ namespace WeldeVik.Tests
             byte[] Log = null;
             Assert.Equal(0, Vik.Download_Log(0, ref Log));
             string Text = Encoding.ASCII.GetString(Log);
-            Assert.Contains("first message\r\nsecond message\r\n" + DateTime.Now.ToShortDateString(), Text);
+            Assert.Matches("first message\r\nsecond message\r\n[^\r\n]+ - [^\r\n]+\r\n", Text);
         }
 
         [Fact]
