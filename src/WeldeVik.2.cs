@@ -356,7 +356,12 @@ namespace WELDEVIK
                         if (LOC != null)
                             TextMessage(LOC.GetString("IDS_BACKUP_FILES"));
 
-                        BackupFilesForRecovery(DeviceIndex, DeviceRoot(), FileList, files, true, true, serialNumber); //PER BACKUP SU DISCO
+                        if (!BackupFilesForRecovery(DeviceIndex, DeviceRoot(), FileList, files, true, true, serialNumber)) //PER BACKUP SU DISCO
+                        {
+                            WriteLogMessage(DeviceIndex, $"BackupFilesForRecovery ERROR");
+                            Directory.Delete(serialNumber, true);
+                            return -96;
+                        }
                         WriteLogMessage(DeviceIndex, $"File Backuppati. Numero File: {num_file_to_backup}");
                     }
                 }
@@ -532,6 +537,8 @@ namespace WELDEVIK
                     return rc;
                 string sdCardPath = massStorageUnit + "\\";
 
+                // Room for the lines of end.txt, "f;\Folder;Name" and CR LF for each file: a firmware
+                // file may be listed both under \Protocol and under \Language.
                 long numberOfBytesToReceive = 0;
                 List<FileInfo> serialNumberFileInfos = null;
                 List<FileInfo> firmwareFileInfos = null;
@@ -539,16 +546,16 @@ namespace WELDEVIK
                 {
                     DirectoryInfo directoryInfoSerialNumber = new DirectoryInfo(serialNumberDir);
                     serialNumberFileInfos = (from f in directoryInfoSerialNumber.EnumerateFiles("*", SearchOption.AllDirectories) select f).ToList();
-                    numberOfBytesToReceive += serialNumberFileInfos.Sum(f => f.Length);
+                    numberOfBytesToReceive += serialNumberFileInfos.Sum(f => f.Directory.Name.Length + f.Name.Length + 6);
                 }
                 if (!skipUpgrade)
                 {
                     DirectoryInfo directoryInfoLocation = new DirectoryInfo(Location);
                     firmwareFileInfos = (from f in directoryInfoLocation.EnumerateFiles("*", SearchOption.TopDirectoryOnly) where !(f.Extension.EndsWith(".zip") || f.Extension.EndsWith(".mng")) select f).ToList();
-                    numberOfBytesToReceive += firmwareFileInfos.Sum(f => f.Length);
+                    numberOfBytesToReceive += firmwareFileInfos.Sum(f => 2 * (f.Name.Length + 14));
                 }
 
-                byte[] bytesToReceive = new byte[numberOfBytesToReceive];
+                byte[] bytesToReceive = new byte[numberOfBytesToReceive + textToWriteInEndFileAtStart.Length + 2];
                 int fileLength = 0;
                 Array.Copy(new ASCIIEncoding().GetBytes(textToWriteInEndFileAtStart), 0, bytesToReceive, fileLength, textToWriteInEndFileAtStart.Length);
                 fileLength += textToWriteInEndFileAtStart.Length;
@@ -809,7 +816,7 @@ namespace WELDEVIK
                 TextMessage(LOC.GetString("IDS_PROTOCOLS"));
 
             long wait = 0;
-            int timeoutConversionMs = 180;
+            int timeoutConversionMs = 180 * 1000;
             int refreshText = 0;
             int ret_code = 0;
 
@@ -822,6 +829,8 @@ namespace WELDEVIK
 
                 if (refreshText % 10000 == 0 && LOC != null)
                     TextMessage(LOC.GetString("IDS_PROTOCOLS"));
+                Thread.Sleep(500);
+                wait += 500;
             }
 
             if (LOC != null)
@@ -1206,12 +1215,12 @@ namespace WELDEVIK
             return 0;
         }
 
-        public void BackupFilesForRecovery(int DeviceIndex, string ThisDir, List<s_FILEDESC> FileList, Dictionary<string, byte[]> files)
+        public bool BackupFilesForRecovery(int DeviceIndex, string ThisDir, List<s_FILEDESC> FileList, Dictionary<string, byte[]> files)
         {
-            BackupFilesForRecovery(DeviceIndex, ThisDir, FileList, files, false, false, "");
+            return BackupFilesForRecovery(DeviceIndex, ThisDir, FileList, files, false, false, "");
         }
 
-        public void BackupFilesForRecovery(int DeviceIndex, string ThisDir, List<s_FILEDESC> FileList, Dictionary<string, byte[]> files, bool saveFileOnDisk, bool checkDirectoryToBackup, string root)
+        public bool BackupFilesForRecovery(int DeviceIndex, string ThisDir, List<s_FILEDESC> FileList, Dictionary<string, byte[]> files, bool saveFileOnDisk, bool checkDirectoryToBackup, string root)
         {
             if (ThisDir == DeviceRoot())
             {
@@ -1244,7 +1253,8 @@ namespace WELDEVIK
                         {
                             if (saveFileOnDisk)
                                 Directory.CreateDirectory(Path.Combine(root, FullPath));
-                            BackupFilesForRecovery(DeviceIndex, FullPath, SubList, files, saveFileOnDisk, checkDirectoryToBackup, root);
+                            if (!BackupFilesForRecovery(DeviceIndex, FullPath, SubList, files, saveFileOnDisk, checkDirectoryToBackup, root))
+                                return false;
                         }
                     }
                 }
@@ -1268,12 +1278,16 @@ namespace WELDEVIK
                                 files.Add(FullPath, Data);
                             }
                         }
+                        else
+                            return false;
                     }
                     catch (Exception)
                     {
+                        return false;
                     }
                 }
             }
+            return true;
         }
 
         private static bool IsPathInsideFolder(string folder, string path)

@@ -47,6 +47,11 @@ namespace WELDEVIK
             this.description = description;
             this.volume = Volumename;
             this.nome = Nome;
+            this.DeviceID = deviceID;
+            this.PnpDeviceID = pnpDeviceID;
+            this.Description = description;
+            this.Volume = Volumename;
+            this.name = Nome;
         }
 
         public string DeviceID { get; private set; }

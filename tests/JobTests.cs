@@ -295,7 +295,7 @@ namespace WeldeVik.Tests
             List<s_FILEDESC> List = new List<s_FILEDESC>();
             Assert.Equal(0, Vik.View_Dir(0, Vik.DeviceRoot(), ref List));
             Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
-            Vik.BackupFilesForRecovery(0, Vik.DeviceRoot(), List, Files);
+            Assert.True(Vik.BackupFilesForRecovery(0, Vik.DeviceRoot(), List, Files));
             Assert.Equal(Data, Files[@"User\User.dat"]);
             Assert.Equal(0, Vik.Delete_File(0, @"\User\User.dat"));
             Vik.RestoreFilesForRecovery(0, Files);
@@ -303,11 +303,18 @@ namespace WeldeVik.Tests
 
             // Recovery through a folder on disk.
             string Folder = Path.Combine(Host.NewFolder(), "saved");
-            Vik.BackupFilesForRecovery(0, Vik.DeviceRoot(), List, Files, true, true, Folder);
+            Assert.True(Vik.BackupFilesForRecovery(0, Vik.DeviceRoot(), List, Files, true, true, Folder));
             Assert.Equal(Data, File.ReadAllBytes(Path.Combine(Folder, "User", "User.dat")));
             Assert.Equal(0, Vik.Delete_File(0, @"\User\User.dat"));
             Assert.True(Vik.RestoreFilesForRecoveryFromDirectory(0, Folder));
             Assert.Equal(Data, Host.Read(Vik, @"\User\User.dat"));
+
+            // A file that can't be downloaded fails the backup: it is not left out.
+            Assert.Equal(0, Vik.UploadFile(0, @"\gone.bin", Data, Data.Length));
+            List<s_FILEDESC> Stale = new List<s_FILEDESC>();
+            Assert.Equal(0, Vik.View_Dir(0, Vik.DeviceRoot(), ref Stale));
+            Assert.Equal(0, Vik.Delete_File(0, @"\gone.bin"));
+            Assert.False(Vik.BackupFilesForRecovery(0, Vik.DeviceRoot(), Stale, new Dictionary<string, byte[]>()));
         }
 
         [Fact]
