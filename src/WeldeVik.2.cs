@@ -170,6 +170,9 @@ namespace WELDEVIK
         {
             lock (LockHID)
             {
+                if (deviceList != null)
+                    foreach (HidDevice device in deviceList)
+                        device.CloseDevice();
                 deviceList = HidDevices.Enumerate(__VID__, __PID__).ToList();
 
                 foreach (HidDevice device in deviceList)
@@ -776,7 +779,8 @@ namespace WELDEVIK
 
             Thread.Sleep(3000);
             int ret_code = 1;
-            while (ret_code != 0)
+            int wait = 0;
+            while (ret_code != 0 && wait++ < 360)
             {
                 USB_CONNECT(ref ret_code);
                 Thread.Sleep(500);
@@ -898,8 +902,9 @@ namespace WELDEVIK
             process.StandardInput.WriteLine("ChkDsk.exe " + unit + " /f ");
             process.StandardInput.Flush();
             process.StandardInput.Close();
-            process.WaitForExit();
             process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            process.Dispose();
         }
 
 
@@ -1116,19 +1121,20 @@ namespace WELDEVIK
 
             Stream = new MemoryStream();
             Converted.Save(Stream, ImageFormat.Bmp);
+            Converted.Dispose();
             return UploadFile(DeviceIndex, "IMG\\" + FileName, Stream.ToArray(), (int)Stream.Length);
         }
 
         public int Upload_Image(int DeviceIndex, string FileName)
         {
-            Bitmap LoadedBitmap = new Bitmap(FileName);
-            return Upload_Image(DeviceIndex, LoadedBitmap, Path.GetFileName(FileName));
+            using (Bitmap LoadedBitmap = new Bitmap(FileName))
+                return Upload_Image(DeviceIndex, LoadedBitmap, Path.GetFileName(FileName));
         }
 
         public int Upload_Image(int DeviceIndex, Stream StreamName, string FileName)
         {
-            Bitmap LoadedBitmap = new Bitmap(StreamName);
-            return Upload_Image(DeviceIndex, LoadedBitmap, Path.GetFileName(FileName));
+            using (Bitmap LoadedBitmap = new Bitmap(StreamName))
+                return Upload_Image(DeviceIndex, LoadedBitmap, Path.GetFileName(FileName));
         }
 
         public int Upload_Unique(int DeviceIndex, byte[] Data)

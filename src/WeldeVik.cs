@@ -104,8 +104,14 @@ namespace WELDEVIK
                         USBDeviceInfo d = new USBDeviceInfo( deviceId, pnpDeviceId, description, volumeSerial, Nome );
                         devices.Add( d );
                     }
+                    drives.Dispose();
+                    driveSearcher.Dispose();
                 }
+                partitions.Dispose();
+                partitionSearcher.Dispose();
             }
+            collection.Dispose();
+            searcher.Dispose();
 
             return devices;
         }

@@ -19,6 +19,8 @@ namespace HidLibrary
 
         public void OpenDevice(DeviceMode readMode, DeviceMode writeMode) { }
 
+        public void CloseDevice() { }
+
         public bool IsConnected { get { return Device.PluggedIn; } }
 
         public void Write(byte[] report)
