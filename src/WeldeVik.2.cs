@@ -1262,6 +1262,8 @@ namespace WELDEVIK
                             if (!BackupFilesForRecovery(DeviceIndex, FullPath, SubList, files, saveFileOnDisk, checkDirectoryToBackup, root))
                                 return false;
                         }
+                        else
+                            return false;
                     }
                 }
                 else if (Desc.Type == 1)

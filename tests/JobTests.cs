@@ -315,6 +315,13 @@ namespace WeldeVik.Tests
             Assert.Equal(0, Vik.View_Dir(0, Vik.DeviceRoot(), ref Stale));
             Assert.Equal(0, Vik.Delete_File(0, @"\gone.bin"));
             Assert.False(Vik.BackupFilesForRecovery(0, Vik.DeviceRoot(), Stale, new Dictionary<string, byte[]>()));
+
+            // So does a folder that can't be listed.
+            Assert.Equal(0, Vik.New_Dir(0, @"\Gone"));
+            Stale = new List<s_FILEDESC>();
+            Assert.Equal(0, Vik.View_Dir(0, Vik.DeviceRoot(), ref Stale));
+            Assert.Equal(0, Vik.Delete_Dir(0, @"\Gone"));
+            Assert.False(Vik.BackupFilesForRecovery(0, Vik.DeviceRoot(), Stale, new Dictionary<string, byte[]>()));
         }
 
         [Fact]
