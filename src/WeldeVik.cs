@@ -47,18 +47,13 @@ namespace WELDEVIK
             this.description = description;
             this.volume = Volumename;
             this.nome = Nome;
-            this.DeviceID = deviceID;
-            this.PnpDeviceID = pnpDeviceID;
-            this.Description = description;
-            this.Volume = Volumename;
-            this.name = Nome;
         }
 
-        public string DeviceID { get; private set; }
-        public string PnpDeviceID { get; private set; }
-        public string Description { get; private set; }
-        public string Volume { get; private set; }
-        public string name { get; private set; }
+        public string DeviceID { get { return deviceId; } }
+        public string PnpDeviceID { get { return pnpDeviceID; } }
+        public string Description { get { return description; } }
+        public string Volume { get { return volume; } }
+        public string name { get { return nome; } }
 
         public static List<USBDeviceInfo> GetUSBDevices()
         {
