@@ -303,14 +303,14 @@ namespace WELDEVIK
             RetCode = Get_Mode(DeviceIndex, ref Mode);
             if (RetCode == 0 && Mode != 0x11)
             {
-                RetCode = Change_Session(DeviceIndex, USB_GET_HWSW_VERSION);
+                RetCode = Change_Session(DeviceIndex, 0x11);
                 if (RetCode == 0)
                 {
                     Thread.Sleep(2000);
-                    s_DEVICE_INFO RandomVar = new s_DEVICE_INFO();
+                    s_DEVICE_INFO Identification = new s_DEVICE_INFO();
                     for (int i = 0; i < 5; i++)
                     {
-                        RetCode = Get_Identification(DeviceIndex, ref RandomVar);
+                        RetCode = Get_Identification(DeviceIndex, ref Identification);
                         if (RetCode == 0)
                             break;
                         Thread.Sleep(1000);
