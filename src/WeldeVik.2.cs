@@ -216,7 +216,7 @@ namespace WELDEVIK
         public string ErrorText(int Code)
         {
             string Text;
-            string ctrl_string = Common.GetEnumDefaultValue((SYRIMEX_ERROR)Enum.ToObject(typeof(SYRIMEX_ERROR), Code));
+            string ctrl_string = Common.GetEnumDefaultValue((SYRIMEX_ERROR)Code);
 
             if (!String.IsNullOrEmpty(ctrl_string))
             {
@@ -614,7 +614,6 @@ namespace WELDEVIK
                     }
 
                     char typeFile = 'f';
-                    CommonResources.CommonFunctions Common = new CommonResources.CommonFunctions();
                     foreach (FileInfo fileInfo in firmwareFileInfos)
                     {
                         #region -- PROTOCOLS --
@@ -1109,13 +1108,12 @@ namespace WELDEVIK
 
         public int Upload_Image(int DeviceIndex, Bitmap LoadedBitmap, string FileName)
         {
-            Image Source = LoadedBitmap;
-            Bitmap Converted = new Bitmap(Source.Width, Source.Height, PixelFormat.Format16bppRgb565);
+            Bitmap Converted = new Bitmap(LoadedBitmap.Width, LoadedBitmap.Height, PixelFormat.Format16bppRgb565);
             MemoryStream Stream;
 
             using (Graphics G = Graphics.FromImage(Converted))
             {
-                G.DrawImage(Source, new Rectangle(0, 0, Source.Width, Source.Height));
+                G.DrawImage(LoadedBitmap, new Rectangle(0, 0, LoadedBitmap.Width, LoadedBitmap.Height));
             }
             Converted.RotateFlip(RotateFlipType.Rotate180FlipX);
 
@@ -1241,7 +1239,7 @@ namespace WELDEVIK
 
             foreach (s_FILEDESC Desc in FileList)
             {
-                string Name = Desc.Name.ToString();
+                string Name = Desc.Name;
                 Name = Name.Split(new char[1])[0];
                 if (Name == "." || Name == "..")
                     continue;
@@ -2108,7 +2106,7 @@ namespace WELDEVIK
 
             RetCode = USB_cmd(DeviceIndex, Cmd, Len, ref Answer, 1000);
             if (RetCode == 0)
-                CRC32 = (uint)BitConverter.ToInt32(Answer, 4);
+                CRC32 = BitConverter.ToUInt32(Answer, 4);
             return RetCode;
         }
 
@@ -3091,9 +3089,7 @@ namespace WELDEVIK
         {
             lock (LockHID)
             {
-                int Result = 0;
-                USB_COMMAND(DeviceIndex, Phase, Command, Length, ref Answer, ref Result, timeout);
-                RetCode = Result;
+                USB_COMMAND(DeviceIndex, Phase, Command, Length, ref Answer, ref RetCode, timeout);
             }
         }
 
