@@ -92,11 +92,11 @@ namespace WELDEVIK
                     {
                         // Name is the drive letter with a colon, for example "E:".
                         string Nome = (string)drive.GetPropertyValue( "Name" );
-                        // VolumeName holds the volume label, not a serial, and may be null or
-                        // empty when the volume has no label.
-                        string volumeSerial = (string)drive.GetPropertyValue( "VolumeName" );
+                        // VolumeName holds the volume label, and may be null or empty when the
+                        // volume has no label.
+                        string volumeName = (string)drive.GetPropertyValue( "VolumeName" );
 
-                        USBDeviceInfo d = new USBDeviceInfo( deviceId, pnpDeviceId, description, volumeSerial, Nome );
+                        USBDeviceInfo d = new USBDeviceInfo( deviceId, pnpDeviceId, description, volumeName, Nome );
                         devices.Add( d );
                     }
                     drives.Dispose();
